@@ -172,6 +172,8 @@ namespace SelbeZa.Tests {
                 (Path.Combine(data, "second"), "one-two", Two, "NameError"),
                 (Path.Combine(stub, "one-two"), "override", Three, "NameError"),
                 (Path.Combine(data, "selfsigned"), "one-two", One, "CertificateChainError"),
+                // A name mismatch outranks chain errors.
+                (Path.Combine(data, "selfsigned"), "override", Three, "NameError"),
                 (Path.Combine(data, "second"), "one-two", One, "CertificateMismatch"),
             };
             foreach (var (source, name, host, verdict) in cases) {
