@@ -75,7 +75,7 @@ namespace SelbeZa.Tests {
         /// </summary>
         private StandIn Servers(params (string source, string name)[] replacements) {
             var dir = Directory.CreateDirectory(Path.Combine(work, "nginx" + Guid.NewGuid())).FullName;
-            foreach (var file in Directory.GetFiles(Path.Combine(Root, "stubs"), "*.*").Where(e => !e.EndsWith(".pid"))) {
+            foreach (var file in Directory.GetFiles(Path.Combine(Root, "stubs"))) {
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             }
             foreach (var (source, name) in replacements) {
