@@ -341,10 +341,10 @@ namespace SelbeZa
                         return true;
                     };
 
-                    // The response is only fetched to drive the handshake and is not used. A
+                    // The response is only fetched to drive the handshake and is closed unused. A
                     // failed request only sets webExceptionStatus. Any certificate data captured
                     // before the failure is kept.
-                    request.GetResponse();
+                    request.GetResponse().Dispose();
                 }
                 catch (ProtocolViolationException)
                 {
@@ -352,6 +352,7 @@ namespace SelbeZa
                 }
                 catch (WebException ex)
                 {
+                    ex.Response?.Dispose();
                     webExceptionStatus = ex.Status;
                 }
                 catch (Exception)
@@ -809,10 +810,11 @@ namespace SelbeZa
             }
 
             // The verdict uses the last configuration the app would really use: the product proxy,
-            // then the system proxy, then no proxy. The no-proxy entry always has results unless
-            // no server was tested, in which case the lookup below throws.
+            // then the system proxy, then no proxy, skipping a proxy that bypassed every server
+            // tested. The no-proxy entry always has results unless no server was tested, in which
+            // case the lookup below throws.
             var lastProxyToCheck = proxyConfigurations
-                .LastOrDefault(e => e == zenlavoProxyConfig || e == defaultProxyConfig)
+                .LastOrDefault(e => (e == zenlavoProxyConfig || e == defaultProxyConfig) && testSummary.ContainsKey(e))
                 ?? nullProxyConfig;
 
             // Issues are reported when the chosen configuration had any non-Success result, or

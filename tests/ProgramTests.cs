@@ -98,12 +98,13 @@ namespace SelbeZa.Tests {
             }
         }
 
-        private (int code, string output) Run(string args, string proxy = null) {
+        private (int code, string output) Run(string args, string proxy = null, Action<ProcessStartInfo> setup = null) {
             using (var run = Start("mono", $"{Path.Combine(Bin, "SelbeZa.exe")} --auto {args} --log={Path.Combine(work, "log.txt")}", e => {
                 e.Environment["XDG_DATA_HOME"] = work;
                 if (proxy != null) {
                     e.Environment["http_proxy"] = e.Environment["https_proxy"] = proxy;
                 }
+                setup?.Invoke(e);
             })) {
                 var output = run.StandardOutput.ReadToEnd();
                 run.WaitForExit();
@@ -126,7 +127,8 @@ namespace SelbeZa.Tests {
         [Fact]
         public void ChecksAllServersAndAppendsTheResultsToTheLog() {
             using (Servers()) {
-                var (code, output) = Run("");
+                // A Thai user's calendar must not change the dates written.
+                var (code, output) = Run("", null, e => e.Environment["LC_ALL"] = "th_TH.UTF-8");
                 Assert.Equal(0, code);
                 AssertAllSucceed(output, "No proxy");
                 Assert.Contains("Exit code: NoIssueWasFound", output);
@@ -137,6 +139,8 @@ namespace SelbeZa.Tests {
                 var results = XElement.Load(JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(json), XmlDictionaryReaderQuotas.Max));
                 Assert.Equal(new[] { One, Two, Three }, results.Elements().Select(e => e.Element("Server").Element("Host").Value));
                 Assert.All(results.Elements(), e => Assert.Equal("0", e.Element("CertificateValidationStatus").Value));
+                Assert.All(results.Elements(), e => Assert.StartsWith(DateTime.UtcNow.Year + "-", e.Element("TimestampUtc").Value));
+                Assert.Contains("\"NotBefore\": \"2026-", json);
             }
         }
 
@@ -209,6 +213,12 @@ namespace SelbeZa.Tests {
                 var (code, output) = Run("", "http://127.0.0.1:8881");
                 Assert.Contains("The default IE proxy seems to be configured", output);
                 AssertAllSucceed(output, "Default IE proxy");
+                Assert.Equal(0, code);
+
+                // A system proxy that bypasses every server tested leaves the verdict to no proxy.
+                (code, output) = Run("--servers=" + One, "http://127.0.0.1:8881", e => e.Environment["no_proxy"] = "*one.selbeza.localhost*");
+                Assert.DoesNotContain(" - Default IE proxy:", output);
+                Assert.Equal("Success", Verdict(output, One, "No proxy"));
                 Assert.Equal(0, code);
             }
         }

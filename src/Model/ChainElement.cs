@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography.X509Certificates;
 using System.Runtime.Serialization;
 
@@ -14,8 +15,8 @@ namespace SelbeZa.Model {
                 Issuer = element.Certificate.IssuerName.Format(false),
                 Subject = element.Certificate.SubjectName.Format(false),
                 Thumbprint = element.Certificate.Thumbprint,
-                NotAfter = element.Certificate.NotAfter.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss"),
-                NotBefore = element.Certificate.NotBefore.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss"),
+                NotAfter = element.Certificate.NotAfter.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+                NotBefore = element.Certificate.NotBefore.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
                 SerialNumber = element.Certificate.SerialNumber
             };
         }

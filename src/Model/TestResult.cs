@@ -22,12 +22,12 @@ namespace SelbeZa.Model {
             get {
                 // Precision is whole seconds, so fractional seconds are lost when the result is
                 // serialised.
-                return this.TimestampUtc.ToString("yyyy-MM-dd HH:mm:ss");
+                return this.TimestampUtc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             }
             private set {
                 // Used when deserialising; the string is parsed with the same fixed pattern it is
                 // written with.
-                this.TimestampUtc = DateTime.ParseExact(value, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
+                this.TimestampUtc = DateTime.ParseExact(value, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
             }
         }
 
