@@ -185,8 +185,8 @@ namespace SelbeZa
                 {
                     protocolVersion = "TLS1.2";
                 }
-                else if ((protocol.Value & (SslProtocols)12288) != 0)              // the 1.3 flag does not exist in this framework version,
-                {                                                                  // but newer .NET versions define it in the SslProtocols enum as Tls13
+                else if ((protocol.Value & SslProtocols.Tls13) != 0)
+                {
                     protocolVersion = "TLS1.3";
                 }
             }
