@@ -241,24 +241,24 @@ namespace SelbeZa
             {
                 // The parts are joined in protocol-kex-hash-cipher order, e.g.
                 // "TLS1.2-ECDH(256)-Sha384-Aes256".
-                var examples = protocolVersion ?? "Unknown";
+                var details = protocolVersion ?? "Unknown";
 
                 if (keyExchangeAlgorithm != null)
                 {
-                    examples += "-" + keyExchangeAlgorithm;
+                    details += "-" + keyExchangeAlgorithm;
                 }
 
                 if (hashAlgorithm != null)
                 {
-                    examples += "-" + hashAlgorithm;
+                    details += "-" + hashAlgorithm;
                 }
 
                 if (cipherAlgorithm != null)
                 {
-                    examples += "-" + cipherAlgorithm;
+                    details += "-" + cipherAlgorithm;
                 }
 
-                return examples;
+                return details;
             }
             else
             {
