@@ -27,7 +27,7 @@ namespace SelbeZa.Model {
                             } else {
                                 // Entries are yielded lazily, so this surfaces during enumeration,
                                 // after earlier servers have already been returned.
-                                throw new global::System.IO.InvalidDataException("Invalid entry in server list");
+                                throw new InvalidDataException("Invalid entry in server list");
                             }
                         }
                     }
