@@ -160,7 +160,7 @@ namespace SelbeZa
                 "Protocol"
             ) as int?;
 
-            SslProtocols? protocol = protocolInt == null ? null : (SslProtocols?)protocolInt;
+            SslProtocols? protocol = (SslProtocols?)protocolInt;
             protocolVersion = null;
 
             if (protocol != null)
@@ -193,17 +193,17 @@ namespace SelbeZa
 
             // Extract cipher
             var cipherAlg = GetMemberValue(connectionInfo, "DataCipherAlg") as int?;
-            CipherAlgorithmType? cipherAlgorithmType = cipherAlg == null ? null : (CipherAlgorithmType?)cipherAlg;
+            CipherAlgorithmType? cipherAlgorithmType = (CipherAlgorithmType?)cipherAlg;
             cipherAlgorithm = cipherAlgorithmType?.ToString();
 
             // Extract hash type
             var hashAlgo = GetMemberValue(connectionInfo, "DataHashAlg") as int?;
-            HashAlgorithmType? hashAlgorithmType = hashAlgo == null ? null : (HashAlgorithmType?)hashAlgo;
+            HashAlgorithmType? hashAlgorithmType = (HashAlgorithmType?)hashAlgo;
             hashAlgorithm = hashAlgorithmType?.ToString();
 
             // Extract kex
             var kexAlg = GetMemberValue(connectionInfo, "KeyExchangeAlg") as int?;
-            ExchangeAlgorithmType? exchangeAlgorithmType = kexAlg == null ? null : (ExchangeAlgorithmType?)kexAlg;
+            ExchangeAlgorithmType? exchangeAlgorithmType = (ExchangeAlgorithmType?)kexAlg;
             keyExchangeAlgorithm = exchangeAlgorithmType?.ToString();
 
 
